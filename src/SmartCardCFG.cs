@@ -168,13 +168,16 @@ namespace SmartCardCFGLibrary
         // Lê o Registro o registro já descriptografado
         internal void LeRegistro(string registro)
         {
-            _nome = registro.Substring(0, 150);
+            _nome = registro.Substring(0, 150).TrimEnd();
             _tipoDocumento = (TipoDocumento)int.Parse(registro.Substring(150,2));
             _documento = registro.Substring(152, 14);
+            // O CPF foi gravado com 14 dígitos, completado com zeros à esquerda
+            if (_tipoDocumento == TipoDocumento.CPF)
+                _documento = _documento.Substring(3);
             _setor = Int16.Parse(registro.Substring(166, 2));
             _bloco = Int16.Parse(registro.Substring(168, 2));
             _offSet = Int16.Parse(registro.Substring(170, 2));
-            _chaveCriptografia = registro.Substring(172, 12);
+            _chaveCriptografia = SmartCardEncryptionClass.DecryptKey(registro.Substring(172, 12));
             _qtdDigitos = Int16.Parse(registro.Substring(184, 2));
 
         }
