@@ -121,7 +121,7 @@ namespace SmartCardCFGLibrary
             _chaveCriptografia = _chaveCriptografia.PadLeft(12, char.Parse("0"));
             try
             {
-                UInt64 chaveHex = UInt64.Parse(_chaveCriptografia, System.Globalization.NumberStyles.HexNumber);
+                UInt64 chaveHex = UInt64.Parse(_chaveCriptografia, System.Globalization.NumberStyles.AllowHexSpecifier);
             }
             catch
             {

@@ -66,6 +66,7 @@ namespace SmartCardCFGLibrary.Tests
         [InlineData("Nome", TipoDocumento.CPF, "12345678901", "A1", 1, 1, 1, 3, "A quantidade de dígitos deve ser informada com um número entre 4 e 20.")]
         [InlineData("Nome", TipoDocumento.CPF, "12345678901", "A0A1A2A3A4A5A", 1, 1, 1, 4, "A chave deve ser informada com 12 caracteres hexadecimais.")]
         [InlineData("Nome", TipoDocumento.CPF, "12345678901", "A0A1A2A3A4AG", 1, 1, 1, 4, "A chave deve ser informada com 12 caracteres hexadecimais.")]
+        [InlineData("Nome", TipoDocumento.CPF, "12345678901", "A0A1A2A3A4A ", 1, 1, 1, 4, "A chave deve ser informada com 12 caracteres hexadecimais.")]
         public void RecusaPropriedadesInvalidas(string nome, TipoDocumento tipo, string documento, string chave, int setor, int bloco, int offSet, int qtdDigitos, string mensagem)
         {
             SmartCardFileHandlerFacade fachada = new SmartCardFileHandlerFacade(SmartCardFileHandlerFacade.PRIVATE_FUNCTIONS_ACCESS_KEY);
