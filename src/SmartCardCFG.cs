@@ -434,7 +434,6 @@ namespace SmartCardCFGLibrary
             // Converte as strings hexadecimais para Byte[]
             byte[] key2Bytes = new byte[6];
             byte[] objetoFinal = new byte[6];
-            string teste = "";
             string keyDescript = "";
 
             try
@@ -450,9 +449,6 @@ namespace SmartCardCFGLibrary
             {
                 throw new ArgumentException("Os dados não foram preenchidos num formato Hexadecimal.");
             }
-
-            // Transforma os bytes em string
-            teste = Encoding.Default.GetString(key2Bytes);
 
             // Descriptografa o texto
             objetoFinal = Decrypt(key2Bytes);
