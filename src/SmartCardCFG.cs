@@ -393,17 +393,13 @@ namespace SmartCardCFGLibrary
         // Método que realiza a criptografia
         private static string Encrypt(byte[] decryptedBytes)
         {
-            string encryptedBytes = null;
+            string encryptedBytes = "";
             int i = 0;
             int dbLen = decryptedBytes.Length;
             int t = 0;
             byte n1 = 0;
             byte n2 = 0;
 
-            t = 0;
-            n1 = 0;
-            n2 = 0;
-            encryptedBytes = "";
             try
             {
                 for (i = 0; i <= dbLen - 1; i++)
@@ -466,17 +462,13 @@ namespace SmartCardCFGLibrary
         private static byte[] Decrypt(byte[] criptedBytes)
         {
             int i = 0;
-            byte[] decryptedBytes = null;
             byte n1 = 0;
             byte n2 = 0;
             int n = criptedBytes.Length - 1;
             int t = 0;
             int h = 0;
 
-            decryptedBytes = new byte[n + 1];
-            t = 0;
-            n1 = 0;
-            n2 = 0;
+            byte[] decryptedBytes = new byte[n + 1];
 
             string criptedKey = Encoding.Default.GetString(criptedBytes);
 
