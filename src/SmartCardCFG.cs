@@ -121,7 +121,7 @@ namespace SmartCardCFGLibrary
             _chaveCriptografia = _chaveCriptografia.PadLeft(12, char.Parse("0"));
             try
             {
-                UInt64 chaveHex = UInt64.Parse(_chaveCriptografia, System.Globalization.NumberStyles.AllowHexSpecifier);
+                UInt64.Parse(_chaveCriptografia, System.Globalization.NumberStyles.AllowHexSpecifier);
             }
             catch
             {
@@ -315,8 +315,7 @@ namespace SmartCardCFGLibrary
             SmartCardFileReader smartCardFileReader = new SmartCardFileReader();
             try
             {
-                SmartCardProperties cartSmart = smartCardFileReader.ReadFile(fileName);
-                return cartSmart;
+                return smartCardFileReader.ReadFile(fileName);
             }
             catch (Exception ex)
             {
