@@ -211,7 +211,7 @@ namespace SmartCardCFGLibrary
         {
 
            
-            string registroCript;
+            string registro;
             SmartCardProperties  smartCard = new SmartCardProperties();
 
             // Verifica se o arquivo existe
@@ -221,10 +221,10 @@ namespace SmartCardCFGLibrary
             //Lê o arquivo descriptografado
             try
             {
-                registroCript = FileEncryptionClass.DecryptFile(fileName);
+                registro = FileEncryptionClass.DecryptFile(fileName);
 
                 // Gera a Interface com as Propriedades
-                smartCard.LeRegistro(registroCript);
+                smartCard.LeRegistro(registro);
 
                 // Retorna a Interface para o Cliente
                 return smartCard;
@@ -574,9 +574,9 @@ namespace SmartCardCFGLibrary
                 {
 
                     // Faz a leitura do arquivo
-                    byte[] textToDecrypt = new byte[fsSource.Length];
-                    cs.Read(textToDecrypt, 0, textToDecrypt.Length);
-                    return Encoding.UTF8.GetString(textToDecrypt);
+                    byte[] decryptedText = new byte[fsSource.Length];
+                    cs.Read(decryptedText, 0, decryptedText.Length);
+                    return Encoding.UTF8.GetString(decryptedText);
 
                 }
             }
