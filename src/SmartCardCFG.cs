@@ -428,7 +428,6 @@ namespace SmartCardCFGLibrary
         {
             // Converte as strings hexadecimais para Byte[]
             byte[] key2Bytes = new byte[6];
-            byte[] objetoFinal = new byte[6];
             string keyDescript = "";
 
             try
@@ -446,7 +445,7 @@ namespace SmartCardCFGLibrary
             }
 
             // Descriptografa o texto
-            objetoFinal = Decrypt(key2Bytes);
+            byte[] objetoFinal = Decrypt(key2Bytes);
 
            // Exibe a resposta em hexadecimal
             foreach (byte b in objetoFinal)
